@@ -6,6 +6,8 @@ using Microsoft.Xrm.Sdk;
 using System.Data.OleDb;
 using System.Data;
 using System.ComponentModel;
+using DocumentFormat.OpenXml.Packaging;
+using Spreadsheet = DocumentFormat.OpenXml.Spreadsheet;
 
 namespace PriroLix.Parser
 {
@@ -162,6 +164,51 @@ namespace PriroLix.Parser
 
     public class ExcelParser
     {
+        /// <summary>
+        /// Reads every worksheet of an .xlsx file, in workbook order, into a dataset and builds the metadata from it.
+        /// </summary>
+        /// <param name="filePath">Path of the spreadsheet</param>
+        /// <param name="entityContainer">All entities with their attributes</param>
+        public static void ParseSpreadsheet(string filePath, out EntityContainer entityContainer)
+        {
+            DataSet parsedExcelSheet = new DataSet();
+            using (SpreadsheetDocument document = SpreadsheetDocument.Open(filePath, false))
+            {
+                WorkbookPart workbookPart = document.WorkbookPart;
+                Spreadsheet.SharedStringItem[] sharedStrings = workbookPart.SharedStringTablePart == null ? new Spreadsheet.SharedStringItem[0] : workbookPart.SharedStringTablePart.SharedStringTable.Elements<Spreadsheet.SharedStringItem>().ToArray();
+                foreach (Spreadsheet.Sheet sheet in workbookPart.Workbook.Sheets.Elements<Spreadsheet.Sheet>())
+                {
+                    WorksheetPart worksheetPart = (WorksheetPart)workbookPart.GetPartById(sheet.Id);
+                    parsedExcelSheet.Tables.Add(ConvertMultiDimensioanlArrayToDataTable(GetWorksheetValues(worksheetPart.Worksheet, sharedStrings)));
+                }
+            }
+            ParseDataSet(parsedExcelSheet, out entityContainer);
+        }
+
+        /// <summary>
+        /// Places the text of every cell of a worksheet by its reference in a 1-based 2d array; empty cells stay null
+        /// </summary>
+        static Array GetWorksheetValues(Spreadsheet.Worksheet worksheet, Spreadsheet.SharedStringItem[] sharedStrings)
+        {
+            var cells = worksheet.Descendants<Spreadsheet.Cell>().Select(cell => new
+            {
+                Row = int.Parse(new string(cell.CellReference.Value.Where(char.IsDigit).ToArray())),
+                Column = cell.CellReference.Value.Where(char.IsLetter).Aggregate(0, (column, letter) => column * 26 + char.ToUpper(letter) - 'A' + 1),
+                Text = GetCellText(cell, sharedStrings)
+            }).ToList();
+
+            Array values = Array.CreateInstance(typeof(object), new int[] { cells.Select(c => c.Row).DefaultIfEmpty(0).Max(), cells.Select(c => c.Column).DefaultIfEmpty(0).Max() }, new int[] { 1, 1 });
+            foreach (var cell in cells) values.SetValue(cell.Text, cell.Row, cell.Column);
+            return values;
+        }
+
+        static string GetCellText(Spreadsheet.Cell cell, Spreadsheet.SharedStringItem[] sharedStrings)
+        {
+            if (cell.DataType != null && cell.DataType.Value == Spreadsheet.CellValues.InlineString) return cell.InlineString.InnerText;
+            if (cell.CellValue == null || string.IsNullOrEmpty(cell.CellValue.Text)) return null;
+            if (cell.DataType != null && cell.DataType.Value == Spreadsheet.CellValues.SharedString) return sharedStrings[int.Parse(cell.CellValue.Text)].InnerText;
+            return cell.CellValue.Text;
+        }
 
 
         /// <summary>
