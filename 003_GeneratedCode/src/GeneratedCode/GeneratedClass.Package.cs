@@ -1,3 +1,4 @@
+using System.Linq;
 using DocumentFormat.OpenXml;
 using DocumentFormat.OpenXml.Packaging;
 using DocumentFormat.OpenXml.Wordprocessing;
@@ -36,7 +37,7 @@ namespace GeneratedCode
 
                 body1.Append(new Paragraph(new Run(new RunProperties(new Bold(), new FontSize() { Val = "32" }), new Text(GetStringFromLabel(metadata.DisplayName)))));
 
-                Table settingsTable = CreateTable();
+                Table settingsTable = CreateTable(2);
                 settingsTable.AppendRow("Schema name", metadata.SchemaName);
                 settingsTable.AppendRow("Display name", GetStringFromLabel(metadata.DisplayName));
                 settingsTable.AppendRow("Plural name", GetStringFromLabel(metadata.DisplayCollectionName));
@@ -63,7 +64,7 @@ namespace GeneratedCode
                 body1.Append(settingsTable);
                 body1.Append(new Paragraph());
 
-                Table fieldsTable = CreateTable();
+                Table fieldsTable = CreateTable(6);
                 fieldsTable.AppendRow("Schema name", "Display name", "Type", "Requirement level", "Auditing", "Description");
                 foreach (ExtendedAttributeMetadata attribute in entity.Attributes)
                 {
@@ -82,7 +83,7 @@ namespace GeneratedCode
             mainDocumentPart1.Document = new Document(body1);
         }
 
-        private Table CreateTable()
+        private Table CreateTable(int columnCount)
         {
             return new Table(new TableProperties(
                 new TableWidth() { Width = "5000", Type = TableWidthUnitValues.Pct },
@@ -92,7 +93,8 @@ namespace GeneratedCode
                     new BottomBorder() { Val = BorderValues.Single, Size = 4U },
                     new RightBorder() { Val = BorderValues.Single, Size = 4U },
                     new InsideHorizontalBorder() { Val = BorderValues.Single, Size = 4U },
-                    new InsideVerticalBorder() { Val = BorderValues.Single, Size = 4U })));
+                    new InsideVerticalBorder() { Val = BorderValues.Single, Size = 4U })),
+                new TableGrid(Enumerable.Range(0, columnCount).Select(column => new GridColumn() { Width = (9000 / columnCount).ToString() })));
         }
     }
 }
