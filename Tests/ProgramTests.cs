@@ -1,3 +1,4 @@
+using System;
 using System.IO;
 using Microsoft.Xrm.Sdk.Metadata;
 using PriroLix.Parser;
@@ -17,6 +18,14 @@ namespace PriroLix.Tests
             Assert.True(File.Exists(filePath));
             File.Delete(filePath);
             Assert.Equal(1, Program.Main(new[] { "Entities.xlsx" }));
+        }
+
+        [Fact]
+        public void ConnectsToTheOrganizationServiceAddress()
+        {
+            // Nothing listens on port 1, so fetching the service's metadata fails and names the address.
+            Exception exception = Assert.ThrowsAny<Exception>(() => WebServiceConnector.CreateConnection("127.0.0.1", "1", "org", "domain", "user", "password"));
+            Assert.Contains("http://127.0.0.1:1/org/XRMServices/2011/Organization.svc", exception.Message);
         }
 
         [Fact]

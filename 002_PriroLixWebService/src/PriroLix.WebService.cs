@@ -25,9 +25,9 @@ namespace PriroLix.WebService
                               clientCredentials.Windows.ClientCredential.UserName = username;
                               clientCredentials.Windows.ClientCredential.Password = password;
 
-            // Builds the address from server, port and organization over plain HTTP; no connection
-            // is opened until the first request.
-            OrganizationServiceProxy proxy = new OrganizationServiceProxy(new Uri(String.Format("http://{0}:{1}/{2}", serverIPAddress, portNumber, organizationName)), null, clientCredentials, null);
+            // Builds the organization service address from server, port and organization over plain
+            // HTTP; the proxy reads the service's metadata from it before it returns.
+            OrganizationServiceProxy proxy = new OrganizationServiceProxy(new Uri(String.Format("http://{0}:{1}/{2}/XRMServices/2011/Organization.svc", serverIPAddress, portNumber, organizationName)), null, clientCredentials, null);
 
             return (proxy);
         }
