@@ -1,5 +1,6 @@
 using System.IO;
 using DocumentFormat.OpenXml.Packaging;
+using Microsoft.Xrm.Sdk;
 using PriroLix.Parser;
 using PriroLix.WordDocuments;
 using Xunit;
@@ -14,6 +15,9 @@ namespace PriroLix.Tests
             EntityContainer entityContainer;
             ExcelParser.ParseSpreadsheet("Entities.xlsx", out entityContainer);
             string filePath = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName() + ".docx");
+            // A label with no localized entries, as metadata often has, is written as empty text.
+            entityContainer.Entities[0].Attributes[0].Attribute.Description = new Label();
+            Assert.Null(entityContainer.Entities[0].Attributes[0].Description);
 
             DocumentGenerator.GenerateDocument(filePath, entityContainer);
 

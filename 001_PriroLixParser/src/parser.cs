@@ -56,9 +56,9 @@ namespace PriroLix.Parser
         {
             get
             {
-                // This assumes at least one localized label exists. An empty label list throws
-                // here and in the other label accessors.
-                return this.Attribute.Description.LocalizedLabels[0].Label;
+                // An empty label list reads as null here and in the other label getters; the
+                // setters assume at least one localized label exists.
+                return this.Attribute.Description.LocalizedLabels.Select(l => l.Label).FirstOrDefault();
             }
             set
             {
@@ -71,7 +71,7 @@ namespace PriroLix.Parser
         {
             get
             {
-                return this.Attribute.DisplayName.LocalizedLabels[0].Label;
+                return this.Attribute.DisplayName.LocalizedLabels.Select(l => l.Label).FirstOrDefault();
             }
             set
             {
@@ -126,7 +126,7 @@ namespace PriroLix.Parser
         {
             get
             {
-                return this.Metadata.Description.LocalizedLabels[0].Label;
+                return this.Metadata.Description.LocalizedLabels.Select(l => l.Label).FirstOrDefault();
             }
             set
             {
@@ -139,7 +139,7 @@ namespace PriroLix.Parser
         {
             get
             {
-                return this.Metadata.DisplayName.LocalizedLabels[0].Label;
+                return this.Metadata.DisplayName.LocalizedLabels.Select(l => l.Label).FirstOrDefault();
             }
             set
             {

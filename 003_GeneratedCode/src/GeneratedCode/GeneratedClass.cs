@@ -41,9 +41,8 @@ namespace GeneratedCode
 
         private string GetStringFromLabel(Microsoft.Xrm.Sdk.Label label)
         {
-            // Takes the first entry of LocalizedLabels, so an empty collection throws instead of
-            // returning text.
-            return label.LocalizedLabels[0].Label;
+            // Takes the first entry of LocalizedLabels; an empty collection gives empty text.
+            return label.LocalizedLabels.Count > 0 ? label.LocalizedLabels[0].Label : string.Empty;
         }
     }
 }
