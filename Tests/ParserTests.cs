@@ -20,10 +20,10 @@ namespace PriroLix.Tests
             EntityContainer entityContainer = ParseSample();
 
             Assert.Equal(new[] { "new_project", "new_milestone" }, entityContainer.Entities.Select(e => e.SchemaName));
-            Assert.Equal(new[] { "new_code", "new_stage" }, entityContainer.Entities[0].Attributes.Select(a => a.SchemaName));
-            Assert.Equal(new[] { "new_priority", "new_completed", "new_sequence", "new_projectid" }, entityContainer.Entities[1].Attributes.Select(a => a.SchemaName));
-            // Seven fields: the blank row between two of them gives none; the invoice field has no owner on sheet 1.
-            Assert.Equal(7, entityContainer.FlatAttributes.Count);
+            Assert.Equal(new[] { "new_code", "new_stage", "new_budget" }, entityContainer.Entities[0].Attributes.Select(a => a.SchemaName));
+            Assert.Equal(new[] { "new_priority", "new_completed", "new_sequence", "new_plannedHours", "new_projectid" }, entityContainer.Entities[1].Attributes.Select(a => a.SchemaName));
+            // Nine fields: the blank row between two of them gives none; the invoice field has no owner on sheet 1.
+            Assert.Equal(9, entityContainer.FlatAttributes.Count);
             Assert.Equal("new_invoice", entityContainer.FlatAttributes.Last().OwnerEntity);
             Assert.DoesNotContain(entityContainer.Entities.SelectMany(e => e.Attributes), a => a.SchemaName == "new_reference");
         }
@@ -48,6 +48,11 @@ namespace PriroLix.Tests
 
             var sequence = (IntegerAttributeMetadata)attributes["new_sequence"];
             Assert.Equal(1000, sequence.MaxValue);
+
+            var plannedHours = (DecimalAttributeMetadata)attributes["new_plannedHours"];
+            Assert.Equal(0.5m, plannedHours.MinValue);
+            Assert.Equal(9999.99m, plannedHours.MaxValue);
+            Assert.Equal(1000000000000d, ((MoneyAttributeMetadata)attributes["new_budget"]).MaxValue);
 
             Assert.Equal(new[] { "new_milestone", "new_project" }, ((LookupAttributeMetadata)attributes["new_projectid"]).Targets);
             Assert.Equal(100, ((StringAttributeMetadata)attributes["new_code"]).MaxLength);

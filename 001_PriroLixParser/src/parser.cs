@@ -6,6 +6,7 @@ using Microsoft.Xrm.Sdk;
 using System.Data.OleDb;
 using System.Data;
 using System.ComponentModel;
+using System.Globalization;
 using DocumentFormat.OpenXml.Packaging;
 using Spreadsheet = DocumentFormat.OpenXml.Spreadsheet;
 
@@ -297,6 +298,11 @@ namespace PriroLix.Parser
             // Decimal cells such as "1.5" also throw.
             return int.Parse(value.ToString());
         }
+        static decimal GetDecimal(object value)
+        {
+            // Spreadsheet cells store numbers with a point, so "0.5" or "1000000000000" parse whatever the culture.
+            return decimal.Parse(value.ToString(), NumberStyles.Float, CultureInfo.InvariantCulture);
+        }
         static AttributeTypeCode GetAttributeTypeCode(object value)
         {
             // Matching ignores case. An unknown or empty type becomes a single line of text, so
@@ -511,8 +517,8 @@ namespace PriroLix.Parser
                     case AttributeTypeCode.Decimal:
                         attributeMetadata = new DecimalAttributeMetadata()
                         {
-                            MinValue = GetInteger(row["DecimalNumberMinimumValue"]),
-                            MaxValue = GetInteger(row["DecimalNumberMaximumValue"]),
+                            MinValue = GetDecimal(row["DecimalNumberMinimumValue"]),
+                            MaxValue = GetDecimal(row["DecimalNumberMaximumValue"]),
                             Precision = GetInteger(row["DecimalNumberPrecision"])
                         };
                         break;
@@ -540,8 +546,8 @@ namespace PriroLix.Parser
                     case AttributeTypeCode.Money:
                         attributeMetadata = new MoneyAttributeMetadata()
                         {
-                            MinValue = GetInteger(row["CurrencyMinimum"]),
-                            MaxValue = GetInteger(row["CurrencyMaximum"]),
+                            MinValue = (double)GetDecimal(row["CurrencyMinimum"]),
+                            MaxValue = (double)GetDecimal(row["CurrencyMaximum"]),
                             Precision = GetInteger(row["CurrencyPrecision"])
                         };
                         break;
