@@ -20,8 +20,10 @@ namespace PriroLix.Tests
             EntityContainer entityContainer = ParseSample();
 
             Assert.Equal(new[] { "new_project", "new_milestone" }, entityContainer.Entities.Select(e => e.SchemaName));
+            Assert.Equal(new[] { "new_project", "new_milestone" }, entityContainer.Entities.Select(e => e.Metadata.LogicalName));
             Assert.Equal(new[] { "new_code", "new_stage", "new_budget" }, entityContainer.Entities[0].Attributes.Select(a => a.SchemaName));
             Assert.Equal(new[] { "new_priority", "new_completed", "new_sequence", "new_plannedHours", "new_projectid" }, entityContainer.Entities[1].Attributes.Select(a => a.SchemaName));
+            Assert.Equal("new_plannedhours", entityContainer.Entities[1].Attributes[3].Attribute.LogicalName);
             // Nine fields: the blank row between two of them gives none; the invoice field has no owner on sheet 1.
             Assert.Equal(9, entityContainer.FlatAttributes.Count);
             Assert.Equal("new_invoice", entityContainer.FlatAttributes.Last().OwnerEntity);

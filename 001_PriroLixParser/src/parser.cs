@@ -446,10 +446,10 @@ namespace PriroLix.Parser
                 ExtendedEntityMetadata entity = new ExtendedEntityMetadata();
                 EntityMetadata entityMetadata = new EntityMetadata();
 
-                // SchemaName carries the prefix but LogicalName does not. The field-to-entity
-                // mapping at the end compares against this prefixed SchemaName.
+                // LogicalName is the lower-cased SchemaName. The field-to-entity mapping at the end
+                // compares against this prefixed SchemaName.
                 entityMetadata.SchemaName = string.Format("{0}{1}", _CustomizationPrefix, row["SystemName"].ToString()); //Custom prefixes start with new_
-                entityMetadata.LogicalName = row["SystemName"].ToString();
+                entityMetadata.LogicalName = entityMetadata.SchemaName.ToLower();
                 entityMetadata.DisplayName = GetLabel(row["DisplayName"]);
                 entityMetadata.DisplayCollectionName = GetLabel(row["PluralName"]);
                 // Only the exact text "User or Team" makes the record user-owned. Any other value
@@ -589,8 +589,8 @@ namespace PriroLix.Parser
                 //This should always be here
                 attributeMetadata.SchemaName = string.Format("{0}{1}", _CustomizationPrefix , row["SystemName"].ToString()); //Custom prefixes start with new_
                 attributeMetadata.DisplayName = GetLabel(row["DisplayName"]);
-                // As with record types, SchemaName is prefixed while LogicalName is not.
-                attributeMetadata.LogicalName = row["SystemName"].ToString();
+                // As with record types, LogicalName is the lower-cased SchemaName.
+                attributeMetadata.LogicalName = attributeMetadata.SchemaName.ToLower();
                 attributeMetadata.RequiredLevel = new AttributeRequiredLevelManagedProperty(GetRequiredLevel(row["RequirementLevel"]));
                 attributeMetadata.IsAuditEnabled = GetBooleanManagedProperty(row["Auditing"]);
                 attributeMetadata.Description = GetLabel(row["Description"]);
