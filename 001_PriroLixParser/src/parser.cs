@@ -238,17 +238,17 @@ namespace PriroLix.Parser
             for (int row = 1; row < rows + 1; row++)
             {
                 object[] cells = new object[columns];
-                bool allEmpty = false;
+                bool hasValue = false;
                 for (int col = 0; col < columns; col++)
                 {
                     cells[col] = values.GetValue(row + 1, col + 1);
                     // The flag turns true as soon as any cell in the row has text.
-                    if (cells[col] != null && !string.IsNullOrEmpty(cells[col].ToString())) allEmpty = true;
+                    if (cells[col] != null && !string.IsNullOrEmpty(cells[col].ToString())) hasValue = true;
 
                 }
                 // Only rows with at least one non-empty cell are added, so blank rows in the sheet
                 // produce no record type or field.
-                if (allEmpty) dataTable.Rows.Add(cells);
+                if (hasValue) dataTable.Rows.Add(cells);
 
             }
 
@@ -367,16 +367,16 @@ namespace PriroLix.Parser
             // Options are split on commas without trimming, so spaces after commas stay in the
             // labels.
             string[] options = value.ToString().Split(',');
-            int fx = 0;
+            int optionValue = 0;
 
             OptionMetadataCollection optionCollection = new OptionMetadataCollection();
             foreach (var option in options)
             {
                 // Option values follow sheet order from 0, so "Red,Green,Blue" gives Red=0,
                 // Green=1, Blue=2.
-                var metaDataOption = new OptionMetadata(GetLabel(option), fx);
+                var metaDataOption = new OptionMetadata(GetLabel(option), optionValue);
                 optionCollection.Add(metaDataOption);
-                fx++;
+                optionValue++;
             }
             OptionSetMetadata metadataOptionSet = new OptionSetMetadata(optionCollection);
             return metadataOptionSet;

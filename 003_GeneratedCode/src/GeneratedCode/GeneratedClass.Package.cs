@@ -21,21 +21,21 @@ namespace GeneratedCode
         // Adds child parts and generates content of the specified part.
         private void CreateParts(WordprocessingDocument document, EntityContainer entityContainer)
         {
-            MainDocumentPart mainDocumentPart1 = document.AddMainDocumentPart();
-            GenerateMainDocumentPart1Content(mainDocumentPart1, entityContainer);
+            MainDocumentPart mainDocumentPart = document.AddMainDocumentPart();
+            GenerateMainDocumentPartContent(mainDocumentPart, entityContainer);
         }
 
-        // Generates content of mainDocumentPart1.
-        private void GenerateMainDocumentPart1Content(MainDocumentPart mainDocumentPart1, EntityContainer entityContainer)
+        // Generates content of mainDocumentPart.
+        private void GenerateMainDocumentPartContent(MainDocumentPart mainDocumentPart, EntityContainer entityContainer)
         {
-            Body body1 = new Body();
+            Body body = new Body();
 
             foreach (ExtendedEntityMetadata entity in entityContainer.Entities)
             {
                 var metadata = entity.Metadata;
                 var primaryAttribute = entity.PrimaryAttribute;
 
-                body1.Append(new Paragraph(new Run(new RunProperties(new Bold(), new FontSize() { Val = "32" }), new Text(GetStringFromLabel(metadata.DisplayName)))));
+                body.Append(new Paragraph(new Run(new RunProperties(new Bold(), new FontSize() { Val = "32" }), new Text(GetStringFromLabel(metadata.DisplayName)))));
 
                 Table settingsTable = CreateTable(2);
                 settingsTable.AppendRow("Schema name", metadata.SchemaName);
@@ -61,8 +61,8 @@ namespace GeneratedCode
                 settingsTable.AppendRow("Primary field display name", GetStringFromLabel(primaryAttribute.DisplayName));
                 settingsTable.AppendRow("Primary field requirement level", GetStringFromRequiredLevel(primaryAttribute.RequiredLevel.Value));
                 settingsTable.AppendRow("Primary field maximum length", primaryAttribute.MaxLength.ToString());
-                body1.Append(settingsTable);
-                body1.Append(new Paragraph());
+                body.Append(settingsTable);
+                body.Append(new Paragraph());
 
                 Table fieldsTable = CreateTable(6);
                 fieldsTable.AppendRow("Schema name", "Display name", "Type", "Requirement level", "Auditing", "Description");
@@ -75,12 +75,12 @@ namespace GeneratedCode
                         GetStringFromBoolean(attribute.Attribute.IsAuditEnabled),
                         GetStringFromLabel(attribute.Attribute.Description));
                 }
-                body1.Append(fieldsTable);
-                body1.Append(new Paragraph());
+                body.Append(fieldsTable);
+                body.Append(new Paragraph());
             }
-            body1.Append(new SectionProperties());
+            body.Append(new SectionProperties());
 
-            mainDocumentPart1.Document = new Document(body1);
+            mainDocumentPart.Document = new Document(body);
         }
 
         private Table CreateTable(int columnCount)

@@ -34,9 +34,9 @@ namespace GeneratedCode
             return GetStringFromBoolean(booleanManagedProperty.Value);
         }
 
-        private string GetStringFromBoolean(bool p)
+        private string GetStringFromBoolean(bool value)
         {
-            return p == true ? "Yes" : "No";
+            return value == true ? "Yes" : "No";
         }
 
         private string GetStringFromLabel(Microsoft.Xrm.Sdk.Label label)
