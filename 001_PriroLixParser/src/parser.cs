@@ -268,12 +268,12 @@ namespace PriroLix.Parser
         {
             // Only "yes", in any letter case, gives true. Anything else, including an empty cell,
             // gives false, so the result is never null and callers can read .Value.
-            return value.ToString().ToLower() == "yes" ? true : false;
+            return value.ToString().ToLower() == "yes";
         }
         static BooleanManagedProperty GetBooleanManagedProperty(object value)
         {
             // Uses the same "yes" rule as GetBoolean.
-            return new BooleanManagedProperty(value.ToString().ToLower() == "yes" ? true : false);
+            return new BooleanManagedProperty(value.ToString().ToLower() == "yes");
         }
         static AttributeRequiredLevel GetRequiredLevel(object value)
         {
@@ -352,15 +352,13 @@ namespace PriroLix.Parser
         }
         static ImeMode GetStringIMEMode(object value)
         {
-            string valueStr = value.ToString().ToUpper();
             // Always returns Auto, whatever the cell holds.
             return ImeMode.Auto;
         }
 
         static AttributeRequiredLevelManagedProperty GetAttributeRequiredLevel(object value)
         {
-            AttributeRequiredLevel attrRequiredLevel = GetRequiredLevel(value);
-            return new AttributeRequiredLevelManagedProperty(attrRequiredLevel);
+            return new AttributeRequiredLevelManagedProperty(GetRequiredLevel(value));
         }
         static OptionSetMetadata GetOptionSetValues(object value)
         {
@@ -378,8 +376,7 @@ namespace PriroLix.Parser
                 optionCollection.Add(metaDataOption);
                 optionValue++;
             }
-            OptionSetMetadata metadataOptionSet = new OptionSetMetadata(optionCollection);
-            return metadataOptionSet;
+            return new OptionSetMetadata(optionCollection);
         }
         static BooleanOptionSetMetadata GetBooleanOptionSetValues(object value)
         {
@@ -387,10 +384,7 @@ namespace PriroLix.Parser
 
             // The first listed label is the true option (1) and the second is false (0). With
             // fewer than two comma-separated entries this throws.
-            BooleanOptionSetMetadata booleanOptionSet = new BooleanOptionSetMetadata(new OptionMetadata(GetLabel(options[0]), 1), new OptionMetadata(GetLabel(options[1]), 0));
-
-
-            return booleanOptionSet;
+            return new BooleanOptionSetMetadata(new OptionMetadata(GetLabel(options[0]), 1), new OptionMetadata(GetLabel(options[1]), 0));
         }
         static IntegerFormat GetIntegerFormat(object value)
         {

@@ -27,9 +27,7 @@ namespace PriroLix.WebService
 
             // Builds the organization service address from server, port and organization over plain
             // HTTP; the proxy reads the service's metadata from it before it returns.
-            OrganizationServiceProxy proxy = new OrganizationServiceProxy(new Uri(String.Format("http://{0}:{1}/{2}/XRMServices/2011/Organization.svc", serverIPAddress, portNumber, organizationName)), null, clientCredentials, null);
-
-            return (proxy);
+            return new OrganizationServiceProxy(new Uri(String.Format("http://{0}:{1}/{2}/XRMServices/2011/Organization.svc", serverIPAddress, portNumber, organizationName)), null, clientCredentials, null);
         }
         #endregion
 
@@ -37,7 +35,7 @@ namespace PriroLix.WebService
         public static void CreateEntity(ExtendedEntityMetadata metadata, OrganizationServiceProxy proxy, String solutionName)
         {
             // Entities not marked for inclusion are skipped without contacting the server.
-            if (metadata.IncludeInTransaction == true)
+            if (metadata.IncludeInTransaction)
             {
                 CreateEntityRequest request = new CreateEntityRequest();
                                     request.Entity           = metadata.Metadata;
@@ -46,7 +44,7 @@ namespace PriroLix.WebService
                                     request.PrimaryAttribute = metadata.PrimaryAttribute;
                                     request.SolutionUniqueName = solutionName;
 
-                CreateEntityResponse response = (CreateEntityResponse)proxy.Execute(request);
+                proxy.Execute(request);
             }
         }
         #endregion
@@ -54,7 +52,7 @@ namespace PriroLix.WebService
         #region CreateAttribute(Metadata, Proxy, SolutionName)
         public static void CreateAttribute(ExtendedAttributeMetadata metadata, OrganizationServiceProxy proxy, String solutionName)
         {
-            if (metadata.IncludeInTransaction == true)
+            if (metadata.IncludeInTransaction)
             {
                 CreateAttributeRequest request = new CreateAttributeRequest();
                                        request.SolutionUniqueName = solutionName;

@@ -36,7 +36,7 @@ namespace GeneratedCode
 
         private string GetStringFromBoolean(bool value)
         {
-            return value == true ? "Yes" : "No";
+            return value ? "Yes" : "No";
         }
 
         private string GetStringFromLabel(Microsoft.Xrm.Sdk.Label label)
